@@ -1,0 +1,25 @@
+using System;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+// Each test starts the stand-in device afresh, connects to it, and closes it afterwards.
+public abstract class DeviceFixture : IDisposable
+{
+    protected unsafe DeviceFixture()
+    {
+        Assert.Equal(0, Module1.DLPSDK_API_Device_Init());
+        Assert.Equal(0, Module1.DLPSDK_API_Device_Open(null));
+    }
+
+    public void Dispose()
+    {
+        Module1.DLPSDK_API_Device_Close();
+        Module1.DLPSDK_API_Device_Exit();
+    }
+
+    protected static unsafe string Text(sbyte* text)
+    {
+        return new string(text);
+    }
+}
