@@ -18,8 +18,17 @@ public abstract class DeviceFixture : IDisposable
         Module1.DLPSDK_API_Device_Exit();
     }
 
-    protected static unsafe string Text(sbyte* text)
+    protected static unsafe uint Status()
     {
-        return new string(text);
+        uint status;
+        Assert.Equal(0, Module1.DLPSDK_API_Device_ReadDeviceStatus(&status));
+        return status;
+    }
+
+    protected static unsafe string ReadBleDispName()
+    {
+        sbyte* name = stackalloc sbyte[32];
+        Assert.Equal(0, Module1.DLPSDK_API_Device_ReadBleDispName(name));
+        return new string(name);
     }
 }
