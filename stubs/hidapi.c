@@ -176,7 +176,7 @@ static void perform_scan(void)
     if (!lit)
         errors |= ERROR_SCAN_LAMP_OFF;
     for (k = 0; k < 32; k++)
-        lamp_rampup[k] = lit ? (unsigned short)(scan.head.lamp_pd * (1 - exp(-(k + 1) / 8.0))) : 0;
+        lamp_rampup[k] = lit ? (unsigned short)(scan.head.lamp_pd * (1 - exp(-(k + 1.0) / 8))) : 0;
     lamp_repeats = repeats;
     for (k = 0; k < lamp_repeats; k++) {
         lamp_avg[k] = lit ? scan.head.lamp_pd : 0;
