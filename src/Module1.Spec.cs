@@ -260,16 +260,88 @@ internal partial class Module1
 
     internal static unsafe int SPEC_BackupFactoryReferenceToFile(sbyte* serNum)
     {
-        return -1; // filled by issue 5
+        int size;
+        byte* reference = SPEC_ReadFile(NNO_FILE_TYPE.NNO_FILE_TYPE_REFCAL_DATA, &size);
+        if (reference == null)
+        {
+            return -1;
+        }
+
+        try
+        {
+            string path = SPEC_FactoryReferencePath(serNum);
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            using (FileStream file = new FileStream(path, FileMode.Create))
+            {
+                new UnmanagedMemoryStream(reference, size).CopyTo(file);
+            }
+        }
+        catch (IOException)
+        {
+            return -1;
+        }
+        finally
+        {
+            free(reference);
+        }
+
+        return 0;
     }
 
     internal static unsafe int SPEC_RestoreFactoryReferenceFromFile(sbyte* serNum)
     {
-        return -1; // filled by issue 5
+        string path = SPEC_FactoryReferencePath(serNum);
+        if (!File.Exists(path))
+        {
+            return -1;
+        }
+
+        byte[] reference = File.ReadAllBytes(path);
+        fixed (byte* data = reference)
+        {
+            return SPEC_SendReference(data, reference.Length);
+        }
     }
 
     internal static unsafe int SPEC_SetFactoryReferenceFromData(slewScanConfig* scanCfg, byte pga, double sysTemp, double humidity, int lampPD, _DeviceDateTime DevDateTime, calibCoeffs* pCalibResult, int* adc, int adcSize)
     {
-        return -1; // filled by issue 5
+        sbyte* serial = stackalloc sbyte[9];
+        if (adcSize > 864 || NNO_GetSerialNumber(serial) != 0)
+        {
+            return -1;
+        }
+
+        uScanData data = default(uScanData);
+        data.head.date_time = DevDateTime;
+        data.head.system_temp_hundredths = (short)Math.Round(sysTemp * 100.0);
+        data.head.detector_temp_hundredths = data.head.system_temp_hundredths;
+        data.head.humidity_hundredths = (ushort)Math.Round(humidity * 100.0);
+        data.head.lamp_pd = (ushort)lampPD;
+        data.head.calibration_coeffs = *pCalibResult;
+        memmove(data.head.serial_number, serial, 8u);
+        data.head.adc_data_length = (ushort)adcSize;
+        data.head.pga = pga;
+        data.slewCfg = *scanCfg;
+        memmove(data.adc_data, adc, (uint)(adcSize * 4));
+        byte* blob = stackalloc byte[sizeof(uScanData)];
+        if (dlpspec_scan_write_data(&data, blob, (uint)sizeof(uScanData)) != DLPSPEC_ERR_CODE.PASS)
+        {
+            return -1;
+        }
+
+        return SPEC_SendReference(blob, sizeof(uScanData));
+    }
+
+    /// <summary>
+    /// Sends a serialized scan to the device as its reference. Returns 0, or -1.
+    /// </summary>
+    private static unsafe int SPEC_SendReference(byte* data, int size)
+    {
+        if (NNO_SetFileSizeAndAction((uint)size, NNO_FILE_ACTION.NNO_FILE_ACTION_REFCAL_DATA) != 0 || NNO_WriteFileData(data, (uint)size) != size)
+        {
+            return -1;
+        }
+
+        return 0;
     }
 }

@@ -1257,35 +1257,31 @@ internal partial class Module1
             return -1;
         }
 
-        // hid_enumerate returns a linked list. The vendor and product IDs are read at byte offsets
-        // 4 and 6, and the next node is read at offset 32. These raw offsets assume a 32-bit
-        // layout of hid_device_info, so they break if the struct layout or the pointer size
-        // changes.
-        while (*(ushort*)((byte*)deviceInfo + 4) != MotorUsbVendorId || *(ushort*)((byte*)deviceInfo + 6) != MotorUsbProductId)
+        // hid_enumerate returns a linked list, walked by the vendor and product IDs and the next
+        // pointer of hid_device_info.
+        while (deviceInfo->vendor_id != MotorUsbVendorId || deviceInfo->product_id != MotorUsbProductId)
         {
             // A null next pointer means the list ended without a match. The list head was already
             // overwritten, so nothing is freed on this path.
-            deviceInfo = *(hid_device_info**)((byte*)deviceInfo + 32);
+            deviceInfo = deviceInfo->next;
             if (deviceInfo == null)
             {
                 return -1;
             }
         }
 
-        // Manufacturer is read at offset 16, product at 20 and serial at 8, using the same 32-bit
-        // layout as the walk above. Only product and serial are copied out, but all three must be
-        // non-null to succeed.
-        char* manufacturerString = *(char**)((byte*)deviceInfo + 16);
-        char* productString = *(char**)((byte*)deviceInfo + 20);
-        char* serialNumber = *(char**)((byte*)deviceInfo + 8);
+        // Only product and serial are copied out, but manufacturer, product and serial must all
+        // be non-null to succeed.
+        char* manufacturerString = deviceInfo->manufacturer_string;
+        char* productString = deviceInfo->product_string;
+        char* serialNumber = deviceInfo->serial_number;
         if (manufacturerString != null && productString != null && serialNumber != null)
         {
             // Device is treated as two consecutive char pointers: product first, then serial.
-            // These still point into the enumeration list, which is freed just below, so the
-            // caller gets pointers whose lifetime is tied to the freed list.
+            // Both strings are copied, so they outlive the enumeration list freed just below.
             char** deviceStrings = (char**)Device;
-            deviceStrings[0] = productString;
-            deviceStrings[1] = serialNumber;
+            deviceStrings[0] = USB_CopyString(productString);
+            deviceStrings[1] = USB_CopyString(serialNumber);
             QuabeTra.logFile.Info((object)"Found Motor Device");
             QuabeTra.logFile.InfoFormat("Product: {0}", (object)new string(productString));
             QuabeTra.logFile.InfoFormat("Serial number: {0}", (object)new string(serialNumber));

@@ -12,7 +12,7 @@ public abstract class DeviceFixture : IDisposable
         Assert.Equal(0, Module1.DLPSDK_API_Device_Open(null));
     }
 
-    public void Dispose()
+    public virtual void Dispose()
     {
         Module1.DLPSDK_API_Device_Close();
         Module1.DLPSDK_API_Device_Exit();
