@@ -1010,12 +1010,15 @@ internal partial class Module1
                 strcpy_s(pName, 28u, ptr);
             }
 
-            // Logging happens only on success. If the first BLE name read fails, num stays 0 but
-            // nothing is logged, so the method still returns 0.
+            // Logging happens only on success.
             if (num == 0)
             {
                 QuabeTra.logFile.InfoFormat("BLE Advertising Name: {0}", (object)(new string(pName)));
             }
+        }
+        else
+        {
+            num = -1;
         }
 
         // All three buffers are freed on every path, including the early failures.

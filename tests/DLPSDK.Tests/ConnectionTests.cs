@@ -32,11 +32,13 @@ public class ConnectionTests
     }
 
     [Fact]
-    public void CommandsWithoutAConnectionFailWithoutATransfer()
+    public unsafe void CommandsWithoutAConnectionFailWithoutATransfer()
     {
         Module1.DLPSDK_API_Device_Init();
         Module1.lastUSBTranstime = 0;
         Assert.Equal(-1, Module1.DLPSDK_API_Scan_GetPGAGain());
+        sbyte* name = stackalloc sbyte[32];
+        Assert.Equal(-1, Module1.DLPSDK_API_Device_ReadBleDispName(name));
         Assert.Equal(0, Module1.DLPSDK_API_Device_getLastTranstime());
         Module1.DLPSDK_API_Device_Exit();
     }
