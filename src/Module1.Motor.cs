@@ -6,7 +6,7 @@ internal partial class Module1
     /// </summary>
     internal static unsafe int MD_Command(byte command, byte speed)
     {
-        if (!ow)
+        if (!motorOpened)
         {
             return -1;
         }
@@ -15,7 +15,7 @@ internal partial class Module1
         byte* reply = stackalloc byte[64];
         request[1] = command;
         request[2] = speed;
-        if (hid_write(ot, request, 65) < 0 || hid_read_timeout(ot, reply, 64, readTimeOut) <= 0 || reply[0] != command || reply[1] != 0)
+        if (hid_write(motorHandle, request, 65) < 0 || hid_read_timeout(motorHandle, reply, 64, readTimeOut) <= 0 || reply[0] != command || reply[1] != 0)
         {
             return -1;
         }

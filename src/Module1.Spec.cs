@@ -3,9 +3,9 @@ using System.IO;
 
 internal partial class Module1
 {
-    internal static ushort km;
+    internal static ushort scanNumRepeats;
     // Nominal width of one DMD pixel column in nm.
-    internal static double kx = 1.17;
+    internal static double pixelWidthNm = 1.17;
     internal static bool b_ScanAutoPgaFlag = true;
     // Whether the last scan, and the scan saved as reference, used auto PGA.
     internal static bool scanAutoPga;

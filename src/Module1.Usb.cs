@@ -3,12 +3,12 @@ internal partial class Module1
     // USB IDs of the spectrometer; the product ID can be changed with NNO_SetUsbHandle.
     private const ushort SpectrometerUsbVendorId = 1105;
 
-    internal static bool os;
-    internal static unsafe hid_device_* ox;
-    internal static unsafe hid_device_* ot;
-    internal static bool ow;
-    internal static ushort gl = 16896;
-    internal static int oz = 2000;
+    internal static bool deviceConnected;
+    internal static unsafe hid_device_* deviceHandle;
+    internal static unsafe hid_device_* motorHandle;
+    internal static bool motorOpened;
+    internal static ushort usbProductId = 16896;
+    internal static int defaultReadTimeOut = 2000;
     internal static int readTimeOut = 2000;
     internal static long lastUSBTranstime;
     internal static unsafe void* ghMutexR;
@@ -31,7 +31,7 @@ internal partial class Module1
 
     internal static unsafe int USB_Enumerate(_UsbDevice** DeviceList)
     {
-        hid_device_info* devices = hid_enumerate(SpectrometerUsbVendorId, gl);
+        hid_device_info* devices = hid_enumerate(SpectrometerUsbVendorId, usbProductId);
         int count = 0;
         for (hid_device_info* device = devices; device != null; device = device->next)
         {
@@ -70,14 +70,14 @@ internal partial class Module1
 
     internal static unsafe int USB_Open(char* wcSerialNum)
     {
-        ox = hid_open(SpectrometerUsbVendorId, gl, wcSerialNum);
-        if (ox == null)
+        deviceHandle = hid_open(SpectrometerUsbVendorId, usbProductId, wcSerialNum);
+        if (deviceHandle == null)
         {
-            os = false;
+            deviceConnected = false;
             return -1;
         }
 
-        os = true;
+        deviceConnected = true;
         uint version = 0;
         if (USB_Transfer(NNO_CMD.NNO_CMD_VERSION, true, null, 0, &version, 4) == 4)
         {
@@ -95,7 +95,7 @@ internal partial class Module1
     /// </summary>
     internal static unsafe int USB_Transfer(NNO_CMD cmd, bool isRead, void* data, int len, void* outData, int outSize)
     {
-        if (!os)
+        if (!deviceConnected)
         {
             return -1;
         }
@@ -108,12 +108,12 @@ internal partial class Module1
         *(ushort*)(request + 5) = (ushort)cmd;
         memmove(request + 7, data, (uint)len);
         WaitForSingleObject(ghMutexW, 0xFFFFFFFF);
-        int num = hid_write(ox, request, 65);
+        int num = hid_write(deviceHandle, request, 65);
         ReleaseMutex(ghMutexW);
         WaitForSingleObject(ghMutexR, 0xFFFFFFFF);
         if (num >= 0)
         {
-            num = hid_read_timeout(ox, reply, 64, readTimeOut);
+            num = hid_read_timeout(deviceHandle, reply, 64, readTimeOut);
         }
 
         ReleaseMutex(ghMutexR);

@@ -486,12 +486,12 @@ internal partial class Module1
 
     internal static void NNO_SetUsbHandle(ushort handlePID)
     {
-        gl = handlePID;
+        usbProductId = handlePID;
     }
 
     internal static ushort NNO_GetUsbHandle()
     {
-        return gl;
+        return usbProductId;
     }
 
     internal static void DLPSDK_API_Scan_SetLamp(int control)
@@ -499,7 +499,7 @@ internal partial class Module1
         // Only codes 0 to 3 are known. Any other value is logged as "Error Argument" and falls
         // through the switch without touching the device.
         string text = ((control == 0) ? "Auto" : ((control == 1) ? "Lamp Always On" : ((control == 2) ? "Lamp Off" : ((control != 3) ? "Error Argument" : "Fan Open (R11)"))));
-        QuabeTra.logFile.InfoFormat("Lamp Control: {0}", (object)text);
+        Logger.logFile.InfoFormat("Lamp Control: {0}", (object)text);
         switch (control)
         {
             case 0:
@@ -555,19 +555,19 @@ internal partial class Module1
         int num2 = NNO_SetScanNumRepeats(num);
         // The cached repeat count is kept only when the device accepts it. On a negative result it
         // is reset to 0, so the getter never reports a rejected value.
-        km = ((num2 < 0) ? ((ushort)0) : num);
+        scanNumRepeats = ((num2 < 0) ? ((ushort)0) : num);
         return num2;
     }
 
     internal static int DLPSDK_API_Scan_GetScanNumRepeats()
     {
-        return km;
+        return scanNumRepeats;
     }
 
     internal static int DLPSDK_API_Scan_SetFixedPGAGain([MarshalAs(UnmanagedType.U1)] bool isFixed, byte gainVal)
     {
         string text = ((gainVal == 0) ? "Auto" : gainVal.ToString());
-        QuabeTra.logFile.InfoFormat("Set PGA Fixed: {0}, Gain: {1}", (object)isFixed, (object)text);
+        Logger.logFile.InfoFormat("Set PGA Fixed: {0}, Gain: {1}", (object)isFixed, (object)text);
         // A gain of 0 means auto even when isFixed is true, so the auto-PGA flag is cleared only
         // for a fixed, nonzero gain.
         if (isFixed && gainVal != 0)
@@ -708,16 +708,16 @@ internal partial class Module1
     {
         int num = 0;
         int i = 2;
-        // This counts the widths from 2 pixels upward whose width in nm, index × kx, stays below
-        // 60 nm, counting the first one to reach 60. For example, with kx = 10 the pixel counts 2
-        // through 6 give 5 items. If kx is already 60 or more, the count is 0. A kx of 0 or below
+        // This counts the widths from 2 pixels upward whose width in nm, index × pixelWidthNm, stays below
+        // 60 nm, counting the first one to reach 60. For example, with pixelWidthNm = 10 the pixel counts 2
+        // through 6 give 5 items. If pixelWidthNm is already 60 or more, the count is 0. A pixelWidthNm of 0 or below
         // would never end the loop.
-        if (kx < 60.0)
+        if (pixelWidthNm < 60.0)
         {
             double num2;
             do
             {
-                num2 = (double)i * kx;
+                num2 = (double)i * pixelWidthNm;
                 num++;
                 i++;
             }
@@ -736,8 +736,8 @@ internal partial class Module1
 
     internal static double DLPSDK_API_ScanConfig_WidthIndexToNM(int Index)
     {
-        // For example, index 3 is 5 pixels; with kx = 10 that gives 50 nm.
-        return (Index + 2) * kx;
+        // For example, index 3 is 5 pixels; with pixelWidthNm = 10 that gives 50 nm.
+        return (Index + 2) * pixelWidthNm;
     }
 
     internal static int DLPSDK_API_ScanConfig_WidthPixelToIndex(int Pixel)
@@ -747,7 +747,7 @@ internal partial class Module1
 
     internal static double DLPSDK_API_ScanConfig_WidthPixelToNM(int Pixel)
     {
-        return (double)Pixel * kx;
+        return (double)Pixel * pixelWidthNm;
     }
 
     internal static int DLPSDK_API_ScanConfig_ExposureItemsCount()
@@ -874,7 +874,7 @@ internal partial class Module1
         int num = NNO_ReadLampUsage(pUsage);
         if (num >= 0)
         {
-            QuabeTra.logFile.InfoFormat("Lamp Usage: {0} ms", (object)(*pUsage));
+            Logger.logFile.InfoFormat("Lamp Usage: {0} ms", (object)(*pUsage));
         }
 
         return num;
@@ -894,8 +894,8 @@ internal partial class Module1
             // shift-vector coefficients and 3 to 5 as pixel-to-wavelength coefficients. This
             // depends on the field order of calibCoeffs.
             double* coeffs = (double*)pCalibResult;
-            QuabeTra.logFile.InfoFormat("Pixel to Wavelength Coefficients: {0}, {1}, {2}", (object)coeffs[3], (object)coeffs[4], (object)coeffs[5]);
-            QuabeTra.logFile.InfoFormat("Shift Vector Coefficients: {0}, {1}, {2}", (object)coeffs[0], (object)coeffs[1], (object)coeffs[2]);
+            Logger.logFile.InfoFormat("Pixel to Wavelength Coefficients: {0}, {1}, {2}", (object)coeffs[3], (object)coeffs[4], (object)coeffs[5]);
+            Logger.logFile.InfoFormat("Shift Vector Coefficients: {0}, {1}, {2}", (object)coeffs[0], (object)coeffs[1], (object)coeffs[2]);
         }
 
         return num;
@@ -1013,7 +1013,7 @@ internal partial class Module1
             // Logging happens only on success.
             if (num == 0)
             {
-                QuabeTra.logFile.InfoFormat("BLE Advertising Name: {0}", (object)(new string(pName)));
+                Logger.logFile.InfoFormat("BLE Advertising Name: {0}", (object)(new string(pName)));
             }
         }
         else
@@ -1040,15 +1040,15 @@ internal partial class Module1
         // through unchanged.
         if (num == 1)
         {
-            QuabeTra.logFile.InfoFormat("Button Status: Locked");
+            Logger.logFile.InfoFormat("Button Status: Locked");
         }
         else if (num == 0)
         {
-            QuabeTra.logFile.InfoFormat("Button Status: Unlocked");
+            Logger.logFile.InfoFormat("Button Status: Unlocked");
         }
         else
         {
-            QuabeTra.logFile.ErrorFormat("Button Status: Read Failed");
+            Logger.logFile.ErrorFormat("Button Status: Read Failed");
         }
 
         return num;
@@ -1106,11 +1106,11 @@ internal partial class Module1
         // Any value other than 1 is logged as not activated, including error codes.
         if (num == 1)
         {
-            QuabeTra.logFile.InfoFormat("Device Activation: Yes");
+            Logger.logFile.InfoFormat("Device Activation: Yes");
         }
         else
         {
-            QuabeTra.logFile.ErrorFormat("Device Activation: No");
+            Logger.logFile.ErrorFormat("Device Activation: No");
         }
 
         return num;
@@ -1175,7 +1175,7 @@ internal partial class Module1
         int num = FanDelayOff_GetTime(dTime);
         if (num >= 0)
         {
-            QuabeTra.logFile.InfoFormat("Fan delay-off time: {0} ms", (object)(*dTime));
+            Logger.logFile.InfoFormat("Fan delay-off time: {0} ms", (object)(*dTime));
         }
 
         return num;
@@ -1214,7 +1214,7 @@ internal partial class Module1
     [return: MarshalAs(UnmanagedType.U1)]
     internal static bool USB_IsConnected()
     {
-        return os;
+        return deviceConnected;
     }
 
     internal static unsafe int USB_Exit()
@@ -1230,8 +1230,8 @@ internal partial class Module1
     {
         // The connected flag and startup state are cleared unconditionally, and 0 is always
         // returned.
-        hid_close(ox);
-        os = false;
+        hid_close(deviceHandle);
+        deviceConnected = false;
         g_StartupCompleted = false;
         return 0;
     }
@@ -1243,8 +1243,8 @@ internal partial class Module1
 
     internal static void USB_setDefaultTimeOut()
     {
-        // Restores the read timeout to the stored default held in oz.
-        readTimeOut = oz;
+        // Restores the read timeout to its stored default.
+        readTimeOut = defaultReadTimeOut;
     }
 
     internal static void USB_setTimeout(int time_ms)
@@ -1285,9 +1285,9 @@ internal partial class Module1
             char** deviceStrings = (char**)Device;
             deviceStrings[0] = USB_CopyString(productString);
             deviceStrings[1] = USB_CopyString(serialNumber);
-            QuabeTra.logFile.Info((object)"Found Motor Device");
-            QuabeTra.logFile.InfoFormat("Product: {0}", (object)new string(productString));
-            QuabeTra.logFile.InfoFormat("Serial number: {0}", (object)new string(serialNumber));
+            Logger.logFile.Info((object)"Found Motor Device");
+            Logger.logFile.InfoFormat("Product: {0}", (object)new string(productString));
+            Logger.logFile.InfoFormat("Serial number: {0}", (object)new string(serialNumber));
             hid_free_enumeration(deviceInfo);
             return 0;
         }
@@ -1300,32 +1300,32 @@ internal partial class Module1
 
     internal static unsafe int Motor_USB_Open(char* wcSerialNum)
     {
-        ot = null;
+        motorHandle = null;
         // The serial argument is ignored; the first device with the motor vendor and product ID is
         // opened.
-        ot = hid_open(MotorUsbVendorId, MotorUsbProductId, null);
-        if (ot == null)
+        motorHandle = hid_open(MotorUsbVendorId, MotorUsbProductId, null);
+        if (motorHandle == null)
         {
-            // The open state is tracked in ow; Motor_USB_Status only reports this flag and does
+            // The open state is tracked in motorOpened; Motor_USB_Status only reports this flag and does
             // not query the device.
-            ow = false;
+            motorOpened = false;
             return -1;
         }
 
-        ow = true;
+        motorOpened = true;
         return 0;
     }
 
     internal static unsafe int Motor_USB_Close()
     {
-        hid_close(ot);
-        ow = false;
+        hid_close(motorHandle);
+        motorOpened = false;
         return 0;
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
     internal static bool Motor_USB_Status()
     {
-        return ow;
+        return motorOpened;
     }
 }
