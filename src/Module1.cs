@@ -476,9 +476,7 @@ internal partial class Module1
 
         if (NNO_GetFile((byte*)paramVals, fileSizeToRead) == fileSizeToRead)
         {
-            // Flips -1 to 0, so the method returns 0 on a full read and -1 on a short or failed
-            // read.
-            result = ~result;
+            result = 0;
         }
 
         return result;
@@ -499,7 +497,7 @@ internal partial class Module1
         // Only codes 0 to 3 are known. Any other value is logged as "Error Argument" and falls
         // through the switch without touching the device.
         string text = ((control == 0) ? "Auto" : ((control == 1) ? "Lamp Always On" : ((control == 2) ? "Lamp Off" : ((control != 3) ? "Error Argument" : "Fan Open (R11)"))));
-        Logger.logFile.InfoFormat("Lamp Control: {0}", (object)text);
+        Logger.logFile.InfoFormat("Lamp Control: {0}", text);
         switch (control)
         {
             case 0:
@@ -555,7 +553,7 @@ internal partial class Module1
         int num2 = NNO_SetScanNumRepeats(num);
         // The cached repeat count is kept only when the device accepts it. On a negative result it
         // is reset to 0, so the getter never reports a rejected value.
-        scanNumRepeats = ((num2 < 0) ? ((ushort)0) : num);
+        scanNumRepeats = (num2 < 0) ? (ushort)0 : num;
         return num2;
     }
 
@@ -567,7 +565,7 @@ internal partial class Module1
     internal static int DLPSDK_API_Scan_SetFixedPGAGain([MarshalAs(UnmanagedType.U1)] bool isFixed, byte gainVal)
     {
         string text = ((gainVal == 0) ? "Auto" : gainVal.ToString());
-        Logger.logFile.InfoFormat("Set PGA Fixed: {0}, Gain: {1}", (object)isFixed, (object)text);
+        Logger.logFile.InfoFormat("Set PGA Fixed: {0}, Gain: {1}", isFixed, text);
         // A gain of 0 means auto even when isFixed is true, so the auto-PGA flag is cleared only
         // for a fixed, nonzero gain.
         if (isFixed && gainVal != 0)
@@ -717,7 +715,7 @@ internal partial class Module1
             double num2;
             do
             {
-                num2 = (double)i * pixelWidthNm;
+                num2 = i * pixelWidthNm;
                 num++;
                 i++;
             }
@@ -747,7 +745,7 @@ internal partial class Module1
 
     internal static double DLPSDK_API_ScanConfig_WidthPixelToNM(int Pixel)
     {
-        return (double)Pixel * pixelWidthNm;
+        return Pixel * pixelWidthNm;
     }
 
     internal static int DLPSDK_API_ScanConfig_ExposureItemsCount()
@@ -760,7 +758,7 @@ internal partial class Module1
     internal static double DLPSDK_API_ScanConfig_ExposureIndexToTime(int Index)
     {
         // The library returns microseconds; dividing by 1000 reports milliseconds.
-        return (double)dlpspec_scan_get_exp_time_us((EXP_TIME)Index) / 1000.0;
+        return dlpspec_scan_get_exp_time_us((EXP_TIME)Index) / 1000.0;
     }
 
     internal static int DLPSDK_API_ScanConfig_GetTargetConfigListNum()
@@ -874,7 +872,7 @@ internal partial class Module1
         int num = NNO_ReadLampUsage(pUsage);
         if (num >= 0)
         {
-            Logger.logFile.InfoFormat("Lamp Usage: {0} ms", (object)(*pUsage));
+            Logger.logFile.InfoFormat("Lamp Usage: {0} ms", *pUsage);
         }
 
         return num;
@@ -894,8 +892,8 @@ internal partial class Module1
             // shift-vector coefficients and 3 to 5 as pixel-to-wavelength coefficients. This
             // depends on the field order of calibCoeffs.
             double* coeffs = (double*)pCalibResult;
-            Logger.logFile.InfoFormat("Pixel to Wavelength Coefficients: {0}, {1}, {2}", (object)coeffs[3], (object)coeffs[4], (object)coeffs[5]);
-            Logger.logFile.InfoFormat("Shift Vector Coefficients: {0}, {1}, {2}", (object)coeffs[0], (object)coeffs[1], (object)coeffs[2]);
+            Logger.logFile.InfoFormat("Pixel to Wavelength Coefficients: {0}, {1}, {2}", coeffs[3], coeffs[4], coeffs[5]);
+            Logger.logFile.InfoFormat("Shift Vector Coefficients: {0}, {1}, {2}", coeffs[0], coeffs[1], coeffs[2]);
         }
 
         return num;
@@ -1013,7 +1011,7 @@ internal partial class Module1
             // Logging happens only on success.
             if (num == 0)
             {
-                Logger.logFile.InfoFormat("BLE Advertising Name: {0}", (object)(new string(pName)));
+                Logger.logFile.InfoFormat("BLE Advertising Name: {0}", new string(pName));
             }
         }
         else
@@ -1175,7 +1173,7 @@ internal partial class Module1
         int num = FanDelayOff_GetTime(dTime);
         if (num >= 0)
         {
-            Logger.logFile.InfoFormat("Fan delay-off time: {0} ms", (object)(*dTime));
+            Logger.logFile.InfoFormat("Fan delay-off time: {0} ms", *dTime);
         }
 
         return num;
@@ -1285,9 +1283,9 @@ internal partial class Module1
             char** deviceStrings = (char**)Device;
             deviceStrings[0] = USB_CopyString(productString);
             deviceStrings[1] = USB_CopyString(serialNumber);
-            Logger.logFile.Info((object)"Found Motor Device");
-            Logger.logFile.InfoFormat("Product: {0}", (object)new string(productString));
-            Logger.logFile.InfoFormat("Serial number: {0}", (object)new string(serialNumber));
+            Logger.logFile.Info("Found Motor Device");
+            Logger.logFile.InfoFormat("Product: {0}", new string(productString));
+            Logger.logFile.InfoFormat("Serial number: {0}", new string(serialNumber));
             hid_free_enumeration(deviceInfo);
             return 0;
         }
@@ -1300,7 +1298,6 @@ internal partial class Module1
 
     internal static unsafe int Motor_USB_Open(char* wcSerialNum)
     {
-        motorHandle = null;
         // The serial argument is ignored; the first device with the motor vendor and product ID is
         // opened.
         motorHandle = hid_open(MotorUsbVendorId, MotorUsbProductId, null);
